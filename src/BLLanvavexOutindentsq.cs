@@ -269,26 +269,25 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     foreach (DbObject item_style in data_style)
                     {
                         string tsql = "";
-                        // The counter starts at 0 and is advanced inside these branches, not after
-                        // them. Each test sees the value left by the branches above it, so the
-                        // order of this chain decides the code. At 9999 or more no branch matches
-                        // and maxcode stays empty.
+                        // The counter starts at 0 and is advanced inside the one branch that
+                        // matches, so the lines are numbered L00001, L00002, ... in order. At 9999
+                        // or more no branch matches and maxcode stays empty.
                         if (tsql_mun >= 0 && tsql_mun < 9)
                         {
                             tsql_mun++;
                             tsql = "L0000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (tsql_mun >= 9 && tsql_mun < 99)
                         {
                             tsql_mun++;
                             tsql = "L000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (tsql_mun >= 99 && tsql_mun < 999)
                         {
                             tsql_mun++;
                             tsql = "L00" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (tsql_mun >= 999 && tsql_mun < 9999)
                         {
                             tsql_mun++;
                             tsql = "L0" + tsql_mun.ToString();
@@ -479,25 +478,25 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     foreach (DbObject item_style in data_style)
                     {
                         string tsql = "";
-                        // The counter is advanced inside the branches. Each later test sees the
-                        // value the earlier branches left, so keep the chain in this order. From
-                        // 9999 up no branch matches and maxcode is written as an empty string.
+                        // The counter is advanced inside the one branch that matches, so the lines
+                        // are numbered in order. From 9999 up no branch matches and maxcode is
+                        // written as an empty string.
                         if (tsql_mun >= 0 && tsql_mun < 9)
                         {
                             tsql_mun++;
                             tsql = "L0000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (tsql_mun >= 9 && tsql_mun < 99)
                         {
                             tsql_mun++;
                             tsql = "L000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (tsql_mun >= 99 && tsql_mun < 999)
                         {
                             tsql_mun++;
                             tsql = "L00" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (tsql_mun >= 999 && tsql_mun < 9999)
                         {
                             tsql_mun++;
                             tsql = "L0" + tsql_mun.ToString();
@@ -681,25 +680,24 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     foreach (DbObject item_style in data_style)
                     {
                         string tsql = "";
-                        // Same ladder as the other generators. The counter is advanced inside each
-                        // branch, so later tests see the updated value. At 9999 or more the code
-                        // stays empty.
+                        // Same ladder as the other generators. The counter is advanced inside the
+                        // one branch that matches. At 9999 or more the code stays empty.
                         if (tsql_mun >= 0 && tsql_mun < 9)
                         {
                             tsql_mun++;
                             tsql = "L0000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (tsql_mun >= 9 && tsql_mun < 99)
                         {
                             tsql_mun++;
                             tsql = "L000" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (tsql_mun >= 99 && tsql_mun < 999)
                         {
                             tsql_mun++;
                             tsql = "L00" + tsql_mun.ToString();
                         }
-                        if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (tsql_mun >= 999 && tsql_mun < 9999)
                         {
                             tsql_mun++;
                             tsql = "L0" + tsql_mun.ToString();
@@ -1267,6 +1265,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     ss_date = main_data.GetString("cr_date"),
                     ss_id = main_data.GetString("distribution_user")
                 };
+                da.addbusiness(db, model, "u_sell");
                 da.insertSellPick(db, new
                 {
                     id = model.id,
@@ -1308,24 +1307,24 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 foreach (DbObject item_style in data_style)
                 {
                     string tsql = "";
-                    // Same ladder. The counter moves inside each branch, and no branch matches
-                    // from 9999 up, which leaves maxcode empty.
+                    // Same ladder. The counter moves inside the one branch that matches, and no
+                    // branch matches from 9999 up, which leaves maxcode empty.
                     if (tsql_mun >= 0 && tsql_mun < 9)
                     {
                         tsql_mun++;
                         tsql = "L0000" + tsql_mun.ToString();
                     }
-                    if (tsql_mun >= 9 && tsql_mun < 99)
+                    else if (tsql_mun >= 9 && tsql_mun < 99)
                     {
                         tsql_mun++;
                         tsql = "L000" + tsql_mun.ToString();
                     }
-                    if (tsql_mun >= 99 && tsql_mun < 999)
+                    else if (tsql_mun >= 99 && tsql_mun < 999)
                     {
                         tsql_mun++;
                         tsql = "L00" + tsql_mun.ToString();
                     }
-                    if (tsql_mun >= 999 && tsql_mun < 9999)
+                    else if (tsql_mun >= 999 && tsql_mun < 9999)
                     {
                         tsql_mun++;
                         tsql = "L0" + tsql_mun.ToString();
