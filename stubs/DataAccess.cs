@@ -47,11 +47,7 @@ namespace Cloud.Public.DataAccess
         public bool GetBoolean(string name)
         {
             object value = GetValue(name);
-            if (value is bool flag)
-            {
-                return flag;
-            }
-            return value != null && GetString(name) != "0" && !GetString(name).Equals("false", StringComparison.OrdinalIgnoreCase);
+            return value is bool flag ? flag : value != null && Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0;
         }
 
         public void Set(string name, object value)
@@ -118,21 +114,32 @@ namespace Cloud.Public.DataAccess
 
         public void Dispose()
         {
-            Rollback();
+            EndTransaction(false);
             connection.Dispose();
         }
 
-        protected void Rollback()
+        protected void EndTransaction(bool commit)
         {
-            if (transaction != null)
+            if (transaction == null)
+            {
+                return;
+            }
+            if (commit)
+            {
+                transaction.Commit();
+            }
+            else
             {
                 transaction.Rollback();
-                transaction.Dispose();
-                transaction = null;
             }
+            transaction.Dispose();
+            transaction = null;
         }
     }
 
+    /// <summary>
+    /// The business connection: Commit and Rollback do nothing when no transaction is open.
+    /// </summary>
     public class DbBase : DbFactory, IDisposable
     {
         public void BeginTransaction()
@@ -142,17 +149,12 @@ namespace Cloud.Public.DataAccess
 
         public void Commit()
         {
-            if (transaction != null)
-            {
-                transaction.Commit();
-                transaction.Dispose();
-                transaction = null;
-            }
+            EndTransaction(true);
         }
 
-        public new void Rollback()
+        public void Rollback()
         {
-            base.Rollback();
+            EndTransaction(false);
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
 using GALRIVIA.Lanvavex.BusinessLogic;
@@ -68,9 +67,7 @@ namespace GALRIVIA.Lanvavex.Tests
             Assert.Equal("单据没有登帐，不允许此操作！", Close(unposted, "配货单").MessageInfo);
 
             var (quota, quotaBill) = Made("配货单", "u_quota", b => b.Addbusiness(), true);
-            BLLanvavexOutindentsq business = new BLLanvavexOutindentsq();
-            business.Params.Set("UserId", "U1", CloudDataType.cdString);
-            business.Ref_Add(Row("SELECT * FROM fdz_businessbillmain WHERE code = @quota", new { quota }), quotaBill.GetString("id"), quotaBill.GetString("code"));
+            RefAdd(quota, quotaBill);
             Assert.Equal("发货单未完成，不允许结案！", Close(quota, "配货单").MessageInfo);
 
             var (back, backBill) = Made("退货申请单", "u_outindentsq", b => b.Addoutindentsq(), true, "W02", "W01");

@@ -1,8 +1,6 @@
 using System;
-using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
-using GALRIVIA.Lanvavex.BusinessLogic;
 using Xunit;
 using static GALRIVIA.Lanvavex.Tests.TestData;
 
@@ -51,10 +49,8 @@ namespace GALRIVIA.Lanvavex.Tests
             string source = Source("配货单");
             Call(b => b.Addbusiness(), "code=" + source);
             DbObject quota = Bill("u_quota", source);
-            BLLanvavexOutindentsq business = new BLLanvavexOutindentsq();
-            business.Params.Set("UserId", "U1", CloudDataType.cdString);
 
-            business.Ref_Add(Row("SELECT * FROM fdz_businessbillmain WHERE code = @source", new { source }), quota.GetString("id"), quota.GetString("code"));
+            RefAdd(source, quota);
 
             DbObject sell = Row("SELECT * FROM u_sell WHERE ref_id = @id", new { id = quota.GetString("id") });
             Assert.Equal(quota.GetString("code"), sell.GetString("ref_code"));

@@ -67,6 +67,16 @@ namespace GALRIVIA.Lanvavex.Tests
             return method(business);
         }
 
+        /// <summary>
+        /// Ref_Add as a caller makes it: the allocation order's source row, the order's id and code.
+        /// </summary>
+        public static void RefAdd(string source, DbObject quota)
+        {
+            BLLanvavexOutindentsq business = new BLLanvavexOutindentsq();
+            business.Params.Set("UserId", "U1", CloudDataType.cdString);
+            business.Ref_Add(Row("SELECT * FROM fdz_businessbillmain WHERE code = @source", new { source }), quota.GetString("id"), quota.GetString("code"));
+        }
+
         public static void Exec(string sql, object param = null)
         {
             using (DbBase db = new DbBase())
