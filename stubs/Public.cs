@@ -19,12 +19,7 @@ namespace Cloud.Public
     {
         public ApiAttrAttribute(string name, string description)
         {
-            Name = name;
-            Description = description;
         }
-
-        public string Name { get; }
-        public string Description { get; }
     }
 
     /// <summary>
@@ -90,9 +85,7 @@ namespace Cloud.Public.Entity
 {
     public class CloudDataItem
     {
-        public string Name { get; set; }
         public string Value { get; set; }
-        public CloudDataType DataType { get; set; }
     }
 
     /// <summary>
@@ -107,12 +100,12 @@ namespace Cloud.Public.Entity
 
         public CloudDataItem Get(string name)
         {
-            return values.TryGetValue(name, out CloudDataItem item) ? item : new CloudDataItem { Name = name, Value = "" };
+            return values.TryGetValue(name, out CloudDataItem item) ? item : new CloudDataItem { Value = "" };
         }
 
         public void Set(string name, string value, CloudDataType type)
         {
-            values[name] = new CloudDataItem { Name = name, Value = value ?? "", DataType = type };
+            values[name] = new CloudDataItem { Value = value ?? "" };
         }
     }
 
