@@ -74,7 +74,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         setdepot_id = item.GetString("setdepot_id"),
                         depot_id = item.GetString("depot_id"),
                         merchant_id = item.GetString("merchant_id"),
-                        cr_name = item.GetString("cr_date"),
+                        cr_name = self.UserName,
                         cr_date = item.GetString("cr_date"),
                         cr_date2 = item.GetString("cr_date"),
                         comment = item.GetValue("comment"),
@@ -242,7 +242,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         setdepot_id = item.GetString("setdepot_id"),
                         depot_id = item.GetString("depot_id"),
                         merchant_id = item.GetString("merchant_id"),
-                        cr_name = item.GetString("cr_date"),
+                        cr_name = self.UserName,
                         cr_date = item.GetString("cr_date"),
                         comment = item.GetValue("comment"),
                         sure1 = 0,
@@ -444,7 +444,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         setdepot_id = item.GetString("setdepot_id"),
                         depot_id = item.GetString("depot_id"),
                         merchant_id = item.GetString("merchant_id"),
-                        cr_name = item.GetString("cr_date"),
+                        cr_name = self.UserName,
                         cr_date = item.GetString("cr_date"),
                         comment = item.GetValue("comment"),
                         sure1 = 0,
@@ -652,7 +652,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         setdepot_id = item.GetString("setdepot_id"),
                         depot_id = item.GetString("depot_id"),
                         merchant_id = item.GetString("merchant_id"),
-                        cr_name = item.GetString("cr_date"),
+                        cr_name = self.UserName,
                         cr_date = item.GetString("cr_date"),
                         comment = item.GetValue("comment"),
                         sure1 = 0,
@@ -867,7 +867,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         setdepot_id = item.GetString("setdepot_id"),
                         depot_id = item.GetString("depot_id"),
                         merchant_id = item.GetString("merchant_id"),
-                        cr_name = item.GetString("cr_date"),
+                        cr_name = self.UserName,
                         cr_date = item.GetString("cr_date"),
                         cr_date2 = item.GetString("cr_date"),
                         comment = item.GetValue("comment"),
@@ -1244,6 +1244,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
             {
                 DALanvavexOutindentsq da = new DALanvavexOutindentsq();
                 DASystemFormBill dsfb = new DASystemFormBill();
+                db.BeginTransaction();
                 string id = self.NewId;
                 var model = new
                 {
@@ -1300,6 +1301,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     result.Success = false;
                     result.MessageInfo = "单据款式明细不存在!";
                     db.Rollback();
+                    return;
                 }
 
                 DbObject data_style_ids = new DbObject();
@@ -1354,6 +1356,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     result.Success = false;
                     result.MessageInfo = "单据SKU明细不存在!";
                     db.Rollback();
+                    return;
                 }
                 foreach (DbObject item_sku in data_sku)
                 {
@@ -1372,6 +1375,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     };
                     da.AddSellsub(db, busku);
                 }
+                db.Commit();
             }
         }
 
@@ -1451,9 +1455,9 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                             return result;
                         }
                     }
-                    // The merchant comparison is not limited to transfer notices. It runs for
-                    // every type, including allocation orders and returns.
-                    if (item.GetString("setmerchant_id") == item.GetString("merchant_id"))
+                    // For transfer notices the merchant comparison picks the same-region or
+                    // cross-region delivery check.
+                    if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") == item.GetString("merchant_id"))
                     {
                         if (da.checkmoveSure(db, dtype_id))
                         {
@@ -1462,7 +1466,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                             return result;
                         }
                     }
-                    if (item.GetString("setmerchant_id") != item.GetString("merchant_id"))
+                    if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") != item.GetString("merchant_id"))
                     {
                         if (da.checkmsellSure(db, dtype_id))
                         {
@@ -1498,14 +1502,14 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         db.Execute("exec proc_ovsure_quota @id;", new { id = dtype_id });
 
                     }
-                    // ftype takes the value of the last branch that matches. That value is what
-                    // goes to the log.
-                    if (item.GetString("setmerchant_id") == item.GetString("merchant_id"))
+                    // ftype takes the value of the one branch that matches the bill's type. That
+                    // value is what goes to the log.
+                    if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") == item.GetString("merchant_id"))
                     {
                         ftype = 1022001;
                         blfsd.OvSureMoveplan(dtype_id, self.GetDate);
                     }
-                    if (item.GetString("setmerchant_id") != item.GetString("merchant_id"))//调拨通知单跨区
+                    if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") != item.GetString("merchant_id"))//调拨通知单跨区
                     {
                         ftype = 1022002;
 

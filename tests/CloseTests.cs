@@ -40,7 +40,7 @@ namespace GALRIVIA.Lanvavex.Tests
             Assert.Equal(1, closed.GetInt32("ov_sure"));
             Assert.NotNull(closed.GetValue("ov_date"));
             Assert.Equal(0, Count("SELECT COUNT(*) AS n FROM u_quotasub WHERE ref_id = @id AND ov_sure = 0", new { id }));
-            Assert.Equal(1, Count("SELECT COUNT(*) AS n FROM sys_billlog WHERE bill_id = @id", new { id }));
+            Assert.Equal(1, Count("SELECT COUNT(*) AS n FROM sys_billlog WHERE bill_id = @id AND form_type = 1021001 AND user_name = 'Tom'", new { id }));
             Assert.Equal("单据已结案，不允许此操作！", Close(quota, "配货单").MessageInfo);
 
             foreach (string merchant in new[] { "M01", "M02" })

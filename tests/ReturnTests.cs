@@ -20,6 +20,7 @@ namespace GALRIVIA.Lanvavex.Tests
             Assert.True(result.Success, result.MessageInfo);
             Assert.Equal("退货申请单[" + bill.GetString("code") + "]生成成功!", result.MessageInfo);
             Assert.StartsWith("TS", bill.GetString("code"));
+            Assert.Equal("Tom", bill.GetString("cr_name"));
             Assert.Equal(6, bill.GetInt32("nums"));
             Assert.Equal(954m, bill.GetValue("x_amount"));
             DbArray styles = Rows("SELECT * FROM u_outindentsqstyle WHERE ref_id = @id ORDER BY maxcode", new { id = bill.GetString("id") });

@@ -60,6 +60,9 @@ namespace GALRIVIA.Lanvavex.Tests
             Assert.Equal(1, Count("SELECT ov_sure AS n FROM u_formref WHERE ref_id = @id AND ref_form_id = 1021002 AND form_id = 1021001", new { id = quota.GetString("id") }));
             Assert.Equal(2, Count("SELECT COUNT(*) AS n FROM u_sellstyle WHERE ref_id = @id", new { id = sell.GetString("id") }));
             Assert.Equal(3, Count("SELECT COUNT(*) AS n FROM u_sellsub WHERE ref_id = @id", new { id = sell.GetString("id") }));
+
+            RefAdd(Source("配货单", styles: 0), quota);
+            Assert.Equal(1, Count("SELECT COUNT(*) AS n FROM u_sell WHERE ref_id = @id", new { id = quota.GetString("id") }));
         }
     }
 }
