@@ -118,7 +118,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
 
                     DbObject data_style_ids = new DbObject();
 
-                    int tsql_mun = 1;
+                    int line_num = 1;
 
                     foreach (DbObject item_style in data_style)
                     {
@@ -132,7 +132,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         {
                             id = style_id,
                             ref_id = id,
-                            maxcode = "L" + tsql_mun.ToString().PadLeft(5, '0'),
+                            maxcode = "L" + line_num.ToString().PadLeft(5, '0'),
                             style_id = item_style.GetValue("style_id"),
                             nums = item_style.GetValue("nums"),
                             j_cost = item_style.GetValue("j_cost"),
@@ -142,7 +142,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                             x_price = item_style.GetValue("x_price"),
                         };
                         da.Addstyle(db, style_model);
-                        tsql_mun++;
+                        line_num++;
                     }
                     //SKU表;
                     DbArray data_sku = da.Get_fdz_businessbillsub(db, item.GetString("code"));
@@ -265,32 +265,32 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     DbObject data_style_ids = new DbObject();
 
                     // Starts at 0 because the ladder below increments before building each code.
-                    int tsql_mun = 0;
+                    int line_num = 0;
                     foreach (DbObject item_style in data_style)
                     {
-                        string tsql = "";
+                        string maxcode = "";
                         // The counter starts at 0 and is advanced inside the one branch that
                         // matches, so the lines are numbered L00001, L00002, ... in order. At 9999
                         // or more no branch matches and maxcode stays empty.
-                        if (tsql_mun >= 0 && tsql_mun < 9)
+                        if (line_num >= 0 && line_num < 9)
                         {
-                            tsql_mun++;
-                            tsql = "L0000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (line_num >= 9 && line_num < 99)
                         {
-                            tsql_mun++;
-                            tsql = "L000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (line_num >= 99 && line_num < 999)
                         {
-                            tsql_mun++;
-                            tsql = "L00" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L00" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (line_num >= 999 && line_num < 9999)
                         {
-                            tsql_mun++;
-                            tsql = "L0" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0" + line_num.ToString();
                         }
                         string style_id = self.NewId;
                         data_style_ids.Set(item_style.GetString("style_id"), style_id);
@@ -299,7 +299,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         {
                             id = style_id,
                             ref_id = id,
-                            maxcode = tsql,
+                            maxcode = maxcode,
                             style_id = item_style.GetValue("style_id"),
                             nums = item_style.GetValue("nums"),
                             j_cost = item_style.GetValue("j_cost"),
@@ -474,32 +474,32 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
 
                     DbObject data_style_ids = new DbObject();
 
-                    int tsql_mun = 0;
+                    int line_num = 0;
                     foreach (DbObject item_style in data_style)
                     {
-                        string tsql = "";
+                        string maxcode = "";
                         // The counter is advanced inside the one branch that matches, so the lines
                         // are numbered in order. From 9999 up no branch matches and maxcode is
                         // written as an empty string.
-                        if (tsql_mun >= 0 && tsql_mun < 9)
+                        if (line_num >= 0 && line_num < 9)
                         {
-                            tsql_mun++;
-                            tsql = "L0000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (line_num >= 9 && line_num < 99)
                         {
-                            tsql_mun++;
-                            tsql = "L000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (line_num >= 99 && line_num < 999)
                         {
-                            tsql_mun++;
-                            tsql = "L00" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L00" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (line_num >= 999 && line_num < 9999)
                         {
-                            tsql_mun++;
-                            tsql = "L0" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0" + line_num.ToString();
                         }
                         string style_id = self.NewId;
                         data_style_ids.Set(item_style.GetString("style_id"), style_id);
@@ -508,7 +508,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         {
                             id = style_id,
                             ref_id = id,
-                            maxcode = tsql,
+                            maxcode = maxcode,
                             style_id = item_style.GetValue("style_id"),
                             nums = item_style.GetValue("nums"),
                             j_cost = item_style.GetValue("j_cost"),
@@ -676,31 +676,31 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     }
 
                     DbObject data_style_ids = new DbObject();
-                    Int32 tsql_mun = 0;
+                    int line_num = 0;
                     foreach (DbObject item_style in data_style)
                     {
-                        string tsql = "";
+                        string maxcode = "";
                         // Same ladder as the other generators. The counter is advanced inside the
                         // one branch that matches. At 9999 or more the code stays empty.
-                        if (tsql_mun >= 0 && tsql_mun < 9)
+                        if (line_num >= 0 && line_num < 9)
                         {
-                            tsql_mun++;
-                            tsql = "L0000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 9 && tsql_mun < 99)
+                        else if (line_num >= 9 && line_num < 99)
                         {
-                            tsql_mun++;
-                            tsql = "L000" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L000" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 99 && tsql_mun < 999)
+                        else if (line_num >= 99 && line_num < 999)
                         {
-                            tsql_mun++;
-                            tsql = "L00" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L00" + line_num.ToString();
                         }
-                        else if (tsql_mun >= 999 && tsql_mun < 9999)
+                        else if (line_num >= 999 && line_num < 9999)
                         {
-                            tsql_mun++;
-                            tsql = "L0" + tsql_mun.ToString();
+                            line_num++;
+                            maxcode = "L0" + line_num.ToString();
                         }
                         string style_id = self.NewId;
                         data_style_ids.Set(item_style.GetString("style_id"), style_id);
@@ -709,7 +709,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         {
                             id = style_id,
                             ref_id = id,
-                            maxcode = tsql,
+                            maxcode = maxcode,
                             style_id = item_style.GetValue("style_id"),
                             nums = item_style.GetValue("nums"),
                             j_cost = item_style.GetValue("j_cost"),
@@ -905,7 +905,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     }
 
                     DbObject data_style_ids = new DbObject();
-                    int sequence_mun = 1;
+                    int line_num = 1;
                     foreach (DbObject item_style in data_style)
                     {
                         string style_id = self.NewId;
@@ -915,7 +915,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         {
                             id = style_id,
                             ref_id = id,
-                            maxcode = "L" + sequence_mun.ToString().PadLeft(5, '0'),
+                            maxcode = "L" + line_num.ToString().PadLeft(5, '0'),
                             style_id = item_style.GetValue("style_id"),
                             nums = item_style.GetValue("nums"),
                             j_cost = item_style.GetValue("j_cost"),
@@ -926,7 +926,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         };
                         da.Addbusinessstyle(db, bustyle, model + "style");
 
-                        sequence_mun++;
+                        line_num++;
 
                     }
                     //SKU表;
@@ -1305,31 +1305,31 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 }
 
                 DbObject data_style_ids = new DbObject();
-                int tsql_mun = 0;
+                int line_num = 0;
                 foreach (DbObject item_style in data_style)
                 {
-                    string tsql = "";
+                    string maxcode = "";
                     // Same ladder. The counter moves inside the one branch that matches, and no
                     // branch matches from 9999 up, which leaves maxcode empty.
-                    if (tsql_mun >= 0 && tsql_mun < 9)
+                    if (line_num >= 0 && line_num < 9)
                     {
-                        tsql_mun++;
-                        tsql = "L0000" + tsql_mun.ToString();
+                        line_num++;
+                        maxcode = "L0000" + line_num.ToString();
                     }
-                    else if (tsql_mun >= 9 && tsql_mun < 99)
+                    else if (line_num >= 9 && line_num < 99)
                     {
-                        tsql_mun++;
-                        tsql = "L000" + tsql_mun.ToString();
+                        line_num++;
+                        maxcode = "L000" + line_num.ToString();
                     }
-                    else if (tsql_mun >= 99 && tsql_mun < 999)
+                    else if (line_num >= 99 && line_num < 999)
                     {
-                        tsql_mun++;
-                        tsql = "L00" + tsql_mun.ToString();
+                        line_num++;
+                        maxcode = "L00" + line_num.ToString();
                     }
-                    else if (tsql_mun >= 999 && tsql_mun < 9999)
+                    else if (line_num >= 999 && line_num < 9999)
                     {
-                        tsql_mun++;
-                        tsql = "L0" + tsql_mun.ToString();
+                        line_num++;
+                        maxcode = "L0" + line_num.ToString();
                     }
                     string style_id = self.NewId;
                     data_style_ids.Set(item_style.GetString("style_id"), style_id);
@@ -1338,7 +1338,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     {
                         id = style_id,
                         ref_id = id,
-                        maxcode = tsql,
+                        maxcode = maxcode,
                         style_id = item_style.GetValue("style_id"),
                         nums = item_style.GetValue("nums"),
                         j_cost = item_style.GetValue("j_cost"),
