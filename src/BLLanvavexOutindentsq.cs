@@ -180,7 +180,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
                     // Prices are refreshed after the totals, inside the same transaction, so a
                     // failure here leaves nothing committed.
-                    bl.RefreshPricePublic(db, id, 1023001);
+                    bl.RefreshPricePublic(db, id, (int)EnumFormType.u_outindentsq);
 
                     // Marks the source document inside the transaction. The mark and the new bill
                     // commit together or not at all.
@@ -339,7 +339,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
 
                     //刷新系统价格;
                     BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                    bl.RefreshPricePublic(db, id, 1023001);
+                    bl.RefreshPricePublic(db, id, (int)EnumFormType.u_outindentsq);
 
                     da.EditState(db, item.GetString("code"));
                     result.MessageInfo = "退货申请单[" + model.code + "]生成成功!";
@@ -556,19 +556,19 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     if (item.GetString("d_type") == "配货单")
                     {
                         BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                        bl.RefreshPricePublic(db, id, 1021001);
+                        bl.RefreshPricePublic(db, id, (int)EnumFormType.u_quota);
                     }
                     if (item.GetString("d_type") == "调拨通知单")
                     {
                         if (item.GetString("setmerchant_id") == item.GetString("merchant_id"))
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022001);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_moveplan);
                         }
                         if (item.GetString("setmerchant_id") != item.GetString("merchant_id"))
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022002);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_moveplanM);
                         }
                     }
                     // Marks the source as generated inside the transaction, so a rollback leaves
@@ -755,7 +755,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     if (item.GetString("d_type") == "配货单")
                     {
                         BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                        bl.RefreshPricePublic(db, id, 1021001);
+                        bl.RefreshPricePublic(db, id, (int)EnumFormType.u_quota);
                     }
                     // The refresh code follows d_type directly: same-region and cross-region
                     // notices use different codes.
@@ -764,12 +764,12 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         if (item.GetString("d_type") == "同区调拨通知单")
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022001);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_moveplan);
                         }
                         if (item.GetString("d_type") == "跨区调拨通知单")
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022002);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_moveplanM);
                         }
                     }
                     da.EditState(db, item.GetString("code"));
@@ -961,19 +961,19 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     if (item.GetString("d_type") == "发货单")
                     {
                         BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                        bl.RefreshPricePublic(db, id, 1021002);
+                        bl.RefreshPricePublic(db, id, (int)EnumFormType.u_sell);
                     }
                     if (item.GetString("d_type") == "调拨发货单")
                     {
                         if (item.GetString("setmerchant_id") == item.GetString("merchant_id"))
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022003);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_move);
                         }
                         if (item.GetString("setmerchant_id") != item.GetString("merchant_id"))
                         {
                             BLStylePriceRefreshPublic bl = new BLStylePriceRefreshPublic(self.Params);
-                            bl.RefreshPricePublic(db, id, 1022005);
+                            bl.RefreshPricePublic(db, id, (int)EnumFormType.u_msell);
                         }
                     }
                     // Marks the source as generated within the same transaction as the new bill.
@@ -1492,7 +1492,7 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     BLFormSureDomain blfsd = new BLFormSureDomain(self.Params, db);
                     if (item.GetString("d_type") == "配货单")
                     {
-                        ftype = 1021001;
+                        ftype = (int)EnumFormType.u_quota;
 
                         // The domain close runs first, then the stored procedure, both inside this
                         // transaction.
@@ -1506,18 +1506,18 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     // value is what goes to the log.
                     if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") == item.GetString("merchant_id"))
                     {
-                        ftype = 1022001;
+                        ftype = (int)EnumFormType.u_moveplan;
                         blfsd.OvSureMoveplan(dtype_id, self.GetDate);
                     }
                     if (item.GetString("d_type") == "调拨通知单" && item.GetString("setmerchant_id") != item.GetString("merchant_id"))//调拨通知单跨区
                     {
-                        ftype = 1022002;
+                        ftype = (int)EnumFormType.u_moveplanM;
 
                         blfsd.OvSureMsellplan(dtype_id, self.GetDate);
                     }
                     if (item.GetString("d_type") == "退货申请单")
                     {
-                        ftype = 1023001;
+                        ftype = (int)EnumFormType.u_outindentsq;
                         // Returns have no domain close step. Their close flag, user and time are
                         // written directly.
                         da.updateOvsureStates(db, "u_outindentsq", new { ov_sure = 1, ov_mid = self.UserName,
