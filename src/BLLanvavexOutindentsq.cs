@@ -41,9 +41,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 DbArray data = da.Get_fdz_outindentsqbillmain(db,BillCode);
                 foreach (DbObject item in data)//主表
                 {
-                    DateTime cr_date = Convert.ToDateTime(item.GetValue("cr_date"));
-
-
                     // A "1" in cancel marks a source document that has already been turned into a
                     // bill. EditState further down sets that mark, so a second request stops here.
                     if (item.GetString("cancel") == "1")
@@ -216,8 +213,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 AddLog(self, log1);
                 foreach (DbObject item in data)//主表
                 {
-                    DateTime cr_date = Convert.ToDateTime(item.GetValue("cr_date"));
-
                     // Rows already generated are logged with status -1 and skipped. No transaction
                     // has been opened for them yet.
                     if (item.GetString("cancel") == "1")
@@ -430,7 +425,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         }
                     }
 
-                    DateTime cr_date = Convert.ToDateTime(item.GetValue("cr_date"));
                     var bu = new
                     {
                         id = id,
@@ -548,7 +542,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     }
                     // Totals are recomputed for the table named by model, after all lines are in.
                     da.updatebunsummany(db, id, model);
-                    BLFromRefPubilc blfrp = new BLFromRefPubilc();
                     // Set on the shared parameters before the price refresher is built from them,
                     // so the refresher sees it.
                     self.Params.Set("filter_ref_sub", "true", CloudDataType.cdString);
@@ -640,7 +633,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         code = dsfb.GetID(db, EnumFormType.u_moveplanM, userid, id);
                     }
 
-                    DateTime cr_date = Convert.ToDateTime(item.GetValue("cr_date"));
                     var bu = new
                     {
                         id = id,
@@ -749,7 +741,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                     // Totals come after all lines, as in the single version.
                     da.updatebunsummany(db, id, model);
 
-                    BLFromRefPubilc blfrp = new BLFromRefPubilc();
                     self.Params.Set("filter_ref_sub", "true", CloudDataType.cdString);
                     //刷新系统价格;
                     if (item.GetString("d_type") == "配货单")
@@ -853,7 +844,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         }
                     }
 
-                    DateTime cr_date = Convert.ToDateTime(item.GetValue("cr_date"));
                     var bu = new
                     {
                         id = id,
@@ -1001,7 +991,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
             {
                 DALanvavexOutindentsq da = new DALanvavexOutindentsq();
 
-                string userid = self.Get("UserId").Value;
                 string sell_code = self.Get("cz_code").Value;
                 // Parsed up front. The shipment details are written only after all boxes, and only
                 // when the object has fields.
@@ -1049,15 +1038,14 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 if (!da.existsExpress(db, sell_id))
                 {
                     logisticsid = self.NewId;
-                    int ffsl = 0;
                     da.addExpress(db, new
                     {
                         id = logisticsid,
-                        sure = ffsl,
+                        sure = 0,
                         sell_id = sell_id,
                         cr_name = self.UserName,
                         cr_date = self.GetDate,
-                        p_boxcount = ffsl,
+                        p_boxcount = 0,
                         p_date = self.GetDate,
                         p_name = self.UserName,
                         source = 0
@@ -1073,7 +1061,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                 DbArray data = da.Get_fdz_tmboxmain(db, sell_code);
                 foreach (var item2 in data)
                 {
-                    DASystemFormBill dsfb = new DASystemFormBill();
                     string box_id = self.NewId;
                     var model = new
                     {
@@ -1389,7 +1376,6 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
             using (DbBase db = self.GetDbBase())
             {
                 DALanvavexOutindentsq da = new DALanvavexOutindentsq();
-                string user_name = self.Get("UserName").Value;// 制单人
                 string BillCode = self.Get("code").Value;//单据号
                 string BillDtype = self.Get("d_type").Value;
 

@@ -54,10 +54,6 @@ namespace Cloud.Domain.BusinessLogic
 
 namespace Cloud.Public.BusinessLogic.refbill
 {
-    public class BLFromRefPubilc
-    {
-    }
-
     public class BLStylePriceRefreshPublic
     {
         public BLStylePriceRefreshPublic(CloudDataEntity param)
