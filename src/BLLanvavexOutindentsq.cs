@@ -1128,20 +1128,20 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
 
                     #region 快递物流单明细
                     DbArray tmExpreboxData = da.Get_fdz_expressub(db, item2.GetString("code"), sell_code);
-                    foreach (var model1 in tmExpreboxData)
+                    foreach (var express_item in tmExpreboxData)
                     {
-                        var items = new
+                        var express_model = new
                         {
                             id = self.NewId,
                             p_id = logisticsid,
                             sure = 0,
                             p_box1amount = 1,
                             bill_code = item2.GetString("code"),
-                            box_weight = model1.GetString("box_weight"),
+                            box_weight = express_item.GetString("box_weight"),
                             p_box2date = self.GetDate,
                             p_box2name = self.UserName
                         };
-                        da.addexpressub(db, items);
+                        da.addexpressub(db, express_model);
                     }
 
                     #endregion
