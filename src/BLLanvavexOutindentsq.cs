@@ -91,8 +91,8 @@ namespace GALRIVIA.Lanvavex.BusinessLogic
                         return result;
                     }
 
-                    // These checks run after the main row has been inserted, so they see the
-                    // values as stored on the model.
+                    // These checks run before the main row is inserted, on the values set on the
+                    // model.
                     self.CheckStringParams("单据编号", code, true, 301);
                     self.CheckStringParams("店铺", model.depot_id, true, 301);
                     self.CheckStringParams("发货仓库", model.setdepot_id, true, 301);
